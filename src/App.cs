@@ -37,7 +37,7 @@ namespace DeskNote
             {
                 try
                 {
-                    _mainWindow?.FlushAllSaves(force: true);
+                    _mainWindow?.FlushAllSaves(forceBackup: true);
                     _storage?.LogCrash(args.Exception);
                 }
                 catch { }
@@ -53,7 +53,7 @@ namespace DeskNote
             {
                 try
                 {
-                    _mainWindow?.FlushAllSaves(force: true);
+                    _mainWindow?.FlushAllSaves(forceBackup: true);
                     if (args.ExceptionObject is Exception ex)
                         _storage?.LogCrash(ex);
                 }
@@ -252,7 +252,7 @@ namespace DeskNote
         {
             try
             {
-                _mainWindow?.FlushAllSaves(force: false);
+                _mainWindow?.FlushAllSaves(forceBackup: false);
 
                 // Only one settings window exists at a time. The Closed handler clears the field
                 // so the next open creates a fresh one.

@@ -345,6 +345,8 @@ public partial class MainWindow : Window
     {
         FlushAllSaves();
         _settings.IsVisible = false;
+        // SaveSettingsNow skips clean settings, so the visibility change marks them dirty.
+        _settingsDirty = true;
         SaveSettingsNow();
         Hide();
         VisibilityStateChanged?.Invoke(this, EventArgs.Empty);
@@ -353,6 +355,7 @@ public partial class MainWindow : Window
     public void ShowFromTray()
     {
         _settings.IsVisible = true;
+        _settingsDirty = true;
         SaveSettingsNow();
         Show();
         WindowState = WindowState.Normal;
