@@ -32,17 +32,21 @@ namespace DeskNote
             base.OnStartup(e);
 
             // Saving comes before logging. Any failure in either is swallowed so the handler
-            // cannot throw again. Handled = true keeps the app running.
+            // cannot throw again, and the message claims a save only when the flush returned.
+            // Handled = true keeps the app running.
             DispatcherUnhandledException += (_, args) =>
             {
+                var saved = false;
                 try
                 {
                     _mainWindow?.FlushAllSaves(forceBackup: true);
+                    saved = true;
                     _storage?.LogCrash(args.Exception);
                 }
                 catch { }
 
-                System.Windows.MessageBox.Show($"发生异常，已自动保存您的便签内容。\n\n详情：{args.Exception.Message}",
+                var savedText = saved ? "已自动保存您的便签内容。" : "自动保存失败，请尽快手动备份便签内容。";
+                System.Windows.MessageBox.Show($"发生异常，{savedText}\n\n详情：{args.Exception.Message}",
                     "cyveno", MessageBoxButton.OK, MessageBoxImage.Warning);
                 args.Handled = true;
             };
