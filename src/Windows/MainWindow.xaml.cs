@@ -649,8 +649,7 @@ public partial class MainWindow : Window
         {
             // Accepts any string ColorConverter understands. An unparsable value yields the
             // fallback, and the converter's exception is swallowed.
-            var obj = ColorConverter.ConvertFromString(hex);
-            if (obj is Color c)
+            if (ColorConverter.ConvertFromString(hex) is Color c)
                 return c;
         }
         catch
