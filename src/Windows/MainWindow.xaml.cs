@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using DeskNote.Models;
 using DeskNote.Native;
 using DeskNote.Services;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace DeskNote.Windows;
 
